@@ -117,8 +117,9 @@ namespace QuaveRex.EncryptionTool
         }
 
         /// <summary>
-        /// Only reached when loading failed, including on a decryption error. The blank defaults
-        /// are then written over the settings file straight away.
+        /// Blank defaults. XmlSerializer also creates each loaded instance through this constructor,
+        /// so it writes nothing; GetInstance saves the defaults only when loading failed, including
+        /// on a decryption error.
         /// </summary>
         private ConnectionSettings()
         {
@@ -129,8 +130,6 @@ namespace QuaveRex.EncryptionTool
             DatabasePort = 0;
             TrustedAuthentication = false;
             Encrypted = false;
-
-            SaveSettingsToFile();
         }
 
         [ThreadStatic]
@@ -156,6 +155,7 @@ namespace QuaveRex.EncryptionTool
                         if (!loaded)
                         {
                             instance = new ConnectionSettings();
+                            instance.SaveSettingsToFile();
                         }
                     }
                 }
@@ -209,19 +209,18 @@ namespace QuaveRex.EncryptionTool
 
                 string path = Path.Combine(Paths.ApplicationDataDirectory, "ConnectionSettings.config");
 
-                var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-
-                instance = (ConnectionSettings)xmlSerializer.Deserialize(fileStream);
-
-                // Only these three fields are ever encrypted on disk; catalog and port stay plain.
-                if (instance.Encrypted.HasValue && instance.Encrypted.Value)
+                using (var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    instance.DatabaseHost = Encryption.Decrypt(instance.DatabaseHost, _encryptionPassPhrase);
-                    instance.Password = Encryption.Decrypt(instance.Password, _encryptionPassPhrase);
-                    instance.UserName = Encryption.Decrypt(instance.UserName, _encryptionPassPhrase);
-                }
+                    instance = (ConnectionSettings)xmlSerializer.Deserialize(fileStream);
 
-                fileStream.Close();
+                    // Only these three fields are ever encrypted on disk; catalog and port stay plain.
+                    if (instance.Encrypted.HasValue && instance.Encrypted.Value)
+                    {
+                        instance.DatabaseHost = Encryption.Decrypt(instance.DatabaseHost, _encryptionPassPhrase);
+                        instance.Password = Encryption.Decrypt(instance.Password, _encryptionPassPhrase);
+                        instance.UserName = Encryption.Decrypt(instance.UserName, _encryptionPassPhrase);
+                    }
+                }
             }
             catch (Exception)
             {

@@ -211,15 +211,18 @@ namespace QuaveRex.EncryptionTool
 
                 using (var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    instance = (ConnectionSettings)xmlSerializer.Deserialize(fileStream);
+                    ConnectionSettings settings = (ConnectionSettings)xmlSerializer.Deserialize(fileStream);
 
                     // Only these three fields are ever encrypted on disk; catalog and port stay plain.
-                    if (instance.Encrypted.HasValue && instance.Encrypted.Value)
+                    if (settings.Encrypted.HasValue && settings.Encrypted.Value)
                     {
-                        instance.DatabaseHost = Encryption.Decrypt(instance.DatabaseHost, _encryptionPassPhrase);
-                        instance.Password = Encryption.Decrypt(instance.Password, _encryptionPassPhrase);
-                        instance.UserName = Encryption.Decrypt(instance.UserName, _encryptionPassPhrase);
+                        settings.DatabaseHost = Encryption.Decrypt(settings.DatabaseHost, _encryptionPassPhrase);
+                        settings.Password = Encryption.Decrypt(settings.Password, _encryptionPassPhrase);
+                        settings.UserName = Encryption.Decrypt(settings.UserName, _encryptionPassPhrase);
                     }
+
+                    //  Set only once plain, as GetInstance checks it outside the lock.
+                    instance = settings;
                 }
             }
             catch (Exception)
@@ -230,13 +233,18 @@ namespace QuaveRex.EncryptionTool
             return success;
         }
 
-        public void UpdateSettings()
+        /// <summary>
+        /// Returns false when the file could not be written, for example without rights or while in use.
+        /// </summary>
+        public bool UpdateSettings()
         {
-            SaveSettingsToFile();
+            return SaveSettingsToFile();
         }
 
-        private void SaveSettingsToFile()
+        private bool SaveSettingsToFile()
         {
+            bool success = true;
+
             try
             {
                 //  Write settings to file.
@@ -253,8 +261,10 @@ namespace QuaveRex.EncryptionTool
             }
             catch
             {
-
+                success = false;
             }
+
+            return success;
         }
     }
 }

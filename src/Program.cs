@@ -122,9 +122,15 @@ namespace QuaveRex.EncryptionTool
 
             settings.Encrypted = true;
 
-            settings.UpdateSettings();
-
-            Console.WriteLine("Succesfully encrypted file!");
+            if (settings.UpdateSettings())
+            {
+                Console.WriteLine("Succesfully encrypted file!");
+            }
+            else
+            {
+                Console.WriteLine("Unable to save settings file!");
+                Console.ReadKey();
+            }
         }
 
         /// <summary>
@@ -137,9 +143,15 @@ namespace QuaveRex.EncryptionTool
             // flag and saving writes them out unencrypted.
             settings.Encrypted = false;
 
-            settings.UpdateSettings();
-
-            Console.WriteLine("Succesfully decrypted file!");
+            if (settings.UpdateSettings())
+            {
+                Console.WriteLine("Succesfully decrypted file!");
+            }
+            else
+            {
+                Console.WriteLine("Unable to save settings file!");
+                Console.ReadKey();
+            }
         }
     }
 }

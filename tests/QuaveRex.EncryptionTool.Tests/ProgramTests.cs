@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace QuaveRex.EncryptionTool.Tests
@@ -35,11 +37,13 @@ namespace QuaveRex.EncryptionTool.Tests
             }
         }
 
-        private static string Run(string sites, string input)
+        private static string Run(string sites, string input, bool withoutRights = false)
         {
             //  xunit may run a shadow copy of the tests, so the tool is taken from the output folder.
+            //  Without rights it runs as nobody, who may read the settings file but not write it.
             string tool = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QuaveRex.EncryptionTool.exe");
-            var startInfo = new ProcessStartInfo("mono", "\"" + tool + "\"")
+            var startInfo = new ProcessStartInfo(withoutRights ? "setpriv" : "mono",
+                (withoutRights ? "--reuid=65534 --regid=65534 --clear-groups mono " : "") + "\"" + tool + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -89,14 +93,16 @@ namespace QuaveRex.EncryptionTool.Tests
         }
 
         [Theory]
-        [InlineData("WebManager", "", false, "Unable to detect web services!")]
-        [InlineData(BothSites, "wrong", true, "Passwords do not match.")]
-        public void LeavesTheFileAsItWas(string sites, string input, bool encrypted, string message)
+        [InlineData("WebManager", "", false, "Unable to detect web services!", false)]
+        [InlineData(BothSites, "wrong", true, "Passwords do not match.", false)]
+        [InlineData(BothSites, "", false, "Unable to save settings file!", true)]
+        [InlineData(BothSites, "secret", true, "Unable to save settings file!", true)]
+        public void LeavesTheFileAsItWas(string sites, string input, bool encrypted, string message, bool withoutRights)
         {
             File.WriteAllText(SettingsFile.Path, SettingsFile.Xml("sa", "secret", "db01", 1433, false, encrypted));
             byte[] before = File.ReadAllBytes(SettingsFile.Path);
 
-            Assert.Contains(message, Run(sites, input));
+            Assert.Contains(message, Run(sites, input, withoutRights));
 
             Assert.Equal(before, File.ReadAllBytes(SettingsFile.Path));
         }
@@ -120,6 +126,14 @@ namespace QuaveRex.EncryptionTool.Tests
         {
             //  GetInstance loads once a process, so only this test calls it.
             File.WriteAllText(SettingsFile.Path, SettingsFile.Xml("sa", "secret", "db01", 1433, false, true));
+
+            //  A second caller that comes as soon as the instance is set must still find it plain.
+            var loading = new Thread(() => ConnectionSettings.GetInstance());
+            loading.Start();
+            FieldInfo instance = typeof(ConnectionSettings).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+            while (instance.GetValue(null) == null && loading.IsAlive)
+            {
+            }
 
             Assert.Equal("Data Source=db01,1433;Network Library=DBMSSOCN;Initial Catalog=Main;MultipleActiveResultSets=True;" +
                 "Min Pool Size=10;Max Pool Size=500;Pooling=True;User ID=sa;Password=secret", ConnectionSettings.ConnectionString);
